@@ -131,6 +131,7 @@ namespace OT7FileUploaderLib
 				}
 
 				// Unable to open file
+				ClosFile();
 				return enuUpdateResult.UnableToOpenFile;
 			}
 
@@ -148,11 +149,11 @@ namespace OT7FileUploaderLib
 
 			// Start the connection thread
 			this.Quit = false;
+			this.SetConnsctionStatus(enuOT7UpdateStatus.Connecting);
 			this.connectionThread = new System.Threading.Thread(tcpListen);
 			this.connectionThread.Name = "connectionThread";
 			this.connectionThread.IsBackground = true;
 			this.connectionThread.Start();
-			this.SetConnsctionStatus(enuOT7UpdateStatus.Connecting);
 		}
 
 		/// <summary>
@@ -162,6 +163,7 @@ namespace OT7FileUploaderLib
 		{
 			// Stop the keepalive timer
 			ShutdownKeepaliveTimer();
+			ClosFile();
 			
 			// Only report change if we were connected
 			if (this._UpdateStatus != enuOT7UpdateStatus.Disconnected)
@@ -204,7 +206,12 @@ namespace OT7FileUploaderLib
 				received = tcpClient.Client.Receive(Buff, 0, Len, System.Net.Sockets.SocketFlags.Partial, out err);
 
 				if ((int)err == 0)
+				{
+					// Data arrived, so restart the keepalive timer
+					if (received > 0 && null != this.Keepalive)
+						this.Keepalive.Change(this.KeepaliveInterval, -1);
 					return (received);
+				}
 				else
 					return (0);
 			}
@@ -278,7 +285,7 @@ namespace OT7FileUploaderLib
 			{
 				// Server is not a 0T7 so drop connection		
 				this.SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
-				this.SetConnsctionStatus(enuOT7UpdateStatus.Disconnected);
+				this.Disconnect();
 				return;
 			}
 
@@ -311,7 +318,7 @@ namespace OT7FileUploaderLib
 			if (4 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.ACK)
 			{
 				this.SetConnsctionStatus(enuOT7UpdateStatus.InvalidKey);
-				this.SetConnsctionStatus(enuOT7UpdateStatus.Disconnected);
+				this.Disconnect();
 				return;
 			}
 
@@ -563,7 +570,8 @@ namespace OT7FileUploaderLib
 		/// <param name="state"></param>
 		private void KeepaliveTimeout(object state)
 		{
-
+			SetConnsctionStatus(enuOT7UpdateStatus.UnableToConnect);
+			Disconnect();
 		}
 
 		/// <summary>
