@@ -37,7 +37,7 @@ namespace OT7FileUploaderLib
 			Connected = 2,		// TCP socket opened successfully
 			UnableToConnect = 3,// Unable to connect to OT7 (timeout).
 			InvalidKey = 4,		// Invalid queit key entered
-			CommError = 5,		// Invalid format received (probably serial connection)
+			CommError = 5,		// Invalid format received (probably serial connection), or a block refused (NAK)
 			SocketClosed = 6,	// OT7 has closed the socket
 			Progress = 7,		// Progress
 			UnexpectedError = 255, // Unknonw error occurred
@@ -220,9 +220,9 @@ namespace OT7FileUploaderLib
 				SetConnsctionStatus(enuOT7UpdateStatus.SocketClosed);
 				return (0);
 			}
-			catch (System.Net.Sockets.SocketException ex1)
+			catch (System.Net.Sockets.SocketException)
 			{
-				SetConnsctionStatus((enuOT7UpdateStatus)ex1.NativeErrorCode);
+				SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
 				return (0);
 			}
 			catch (System.Exception)
@@ -261,77 +261,86 @@ namespace OT7FileUploaderLib
 			// Report connected
 			this.SetConnsctionStatus(enuOT7UpdateStatus.Connected);
 
-			// Declre a buffer to hold data from socket
-			byte[] inBuf = new byte[tcpClient.ReceiveBufferSize];
-			byte[] outBuf = new byte[20];
-
-			// Received byte count
-			int count = 0;
-			int min;
-
-			// Fixed 9 byte server packets
-			min = 9;
-			byte[] inBufKeyStart = new byte[5];
-
-
-			// Start the keepalive timer
-			if (null != this.Keepalive)
-				this.Keepalive.Change(this.KeepaliveInterval, -1);
-
-			// Valid response should be 9 bytes
-			// Server first sends sessionID
-			count = tcpReadBytes(inBuf, min);
-			if (9 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.SessionID)
-			{
-				// Server is not a 0T7 so drop connection		
-				this.SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
-				this.Disconnect();
-				return;
-			}
-
-			// Next 5 byte of sessionID are the 5 byte of controller key that waere not modified
-			Array.Copy(inBuf, 4, inBufKeyStart, 0, inBufKeyStart.Length);
-
-			// We now have have all data needed to encrypt a new session key
-			int writeLoc = this.ControllerKey.Length - inBufKeyStart.Length;
-			for (int i = 0; i < inBufKeyStart.Length; i++)
-				this.ControllerKey[writeLoc + i] = (byte)(this.ControllerKey[writeLoc + i] ^ inBufKeyStart[i]);
-
-			AES = new PrinoRel.clsAES(this.ControllerKey);
-
-			// Write the encrypted message to the buffer
-			int outBufLen = 20;
-			outBuf[0] = System.Convert.ToByte('O');
-			outBuf[1] = System.Convert.ToByte('T');
-			outBuf[2] = System.Convert.ToByte('7');
-			outBuf[3] = (byte)ot7MsgType.EncryptedKey;
-			this.AES.Encrypt(inBufKeyStart).CopyTo(outBuf, 4);
-
-			// Send the encrypted key to the OT7
-			tcpClient.Client.Send(outBuf, outBufLen, System.Net.Sockets.SocketFlags.None);
-
-			// Fixed 4 byte server packets
-			min = 4;
-
-			// Valid response should be 4 bytes
-			count = tcpReadBytes(inBuf, min);
-			if (4 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.ACK)
-			{
-				this.SetConnsctionStatus(enuOT7UpdateStatus.InvalidKey);
-				this.Disconnect();
-				return;
-			}
-
-			// We are authenticated, so we can send the first download block
-			SendBlock();
-
-			// Enter dowload loop
+			// Handshake, then the download loop
 			try
 			{
+				// Declre a buffer to hold data from socket
+				byte[] inBuf = new byte[tcpClient.ReceiveBufferSize];
+				byte[] outBuf = new byte[20];
+
+				// Received byte count
+				int count = 0;
+				int min;
+
+				// Fixed 9 byte server packets
+				min = 9;
+				byte[] inBufKeyStart = new byte[5];
+
+
+				// Start the keepalive timer
+				if (null != this.Keepalive)
+					this.Keepalive.Change(this.KeepaliveInterval, -1);
+
+				// Valid response should be 9 bytes
+				// Server first sends sessionID
+				count = tcpReadBytes(inBuf, min);
+				if (9 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.SessionID)
+				{
+					// Server is not a 0T7 so drop connection		
+					this.SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
+					this.Disconnect();
+					return;
+				}
+
+				// Next 5 byte of sessionID are the 5 byte of controller key that waere not modified
+				Array.Copy(inBuf, 4, inBufKeyStart, 0, inBufKeyStart.Length);
+
+				// We now have have all data needed to encrypt a new session key
+				int writeLoc = this.ControllerKey.Length - inBufKeyStart.Length;
+				for (int i = 0; i < inBufKeyStart.Length; i++)
+					this.ControllerKey[writeLoc + i] = (byte)(this.ControllerKey[writeLoc + i] ^ inBufKeyStart[i]);
+
+				AES = new PrinoRel.clsAES(this.ControllerKey);
+
+				// Write the encrypted message to the buffer
+				int outBufLen = 20;
+				outBuf[0] = System.Convert.ToByte('O');
+				outBuf[1] = System.Convert.ToByte('T');
+				outBuf[2] = System.Convert.ToByte('7');
+				outBuf[3] = (byte)ot7MsgType.EncryptedKey;
+				this.AES.Encrypt(inBufKeyStart).CopyTo(outBuf, 4);
+
+				// Send the encrypted key to the OT7
+				tcpClient.Client.Send(outBuf, outBufLen, System.Net.Sockets.SocketFlags.None);
+
+				// Fixed 4 byte server packets
+				min = 4;
+
+				// Valid response should be 4 bytes
+				count = tcpReadBytes(inBuf, min);
+				if (4 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.ACK)
+				{
+					this.SetConnsctionStatus(enuOT7UpdateStatus.InvalidKey);
+					this.Disconnect();
+					return;
+				}
+
+				// We are authenticated, so we can send the first download block
+				SendBlock();
+
+				// Enter dowload loop
 				while (null != tcpClient && null != tcpClient.Client && tcpClient.Client.Connected)
 				{
 					// Receive next 4 byte data packet
 					count = tcpReadBytes(inBuf, min);
+
+					// Nothing read and not disconnected here, so the OT7 has closed the socket
+					if (0 == count && null != tcpClient)
+					{
+						this.SetConnsctionStatus(enuOT7UpdateStatus.SocketClosed);
+						this.Disconnect();
+						continue;
+					}
 
 					// Packet check
 					if (count == min && inBuf[0] == (byte)'O' && inBuf[1] == (byte)'T' && inBuf[2] == (byte)'7')
@@ -341,6 +350,7 @@ namespace OT7FileUploaderLib
 							case ot7MsgType.NAK:
 								if (0 != this.blockNum)
 								{
+									this.SetConnsctionStatus(enuOT7UpdateStatus.CommError);
 									this.Disconnect();
 									continue;
 								}
@@ -413,7 +423,7 @@ namespace OT7FileUploaderLib
 			byte[] outBuf = new byte[outBuffSize];
 
 			// Seek to start of the current block
-			if (this.UploadFileType == enuUploadFileType.other)
+			if (!this.IsFirmware)
 				fileStream.Position = (blockNum - 1) * fileBlockSize;
 			else
 				// Seek to start of the current block, past the header

@@ -98,6 +98,12 @@ namespace OT7FileUploaderLib.Tests
 			Assert.Equal("Disconnected 2/2", Upload(new clsOT7FileUploaderLib(), Device.Port, Key, package, null, "localhost").Last());
 			Assert.Equal(payload, File.ReadAllBytes(Path.Combine(ReceivedFolder, "system.img")));
 
+			// A package of type other is received under its own name, the header left out as well
+			header[4] = (byte)enuUploadFileType.other;
+			string other = WriteFile("other.ot7f", header.Concat(payload).ToArray());
+			Upload(new clsOT7FileUploaderLib(), Device.Port, Key, other);
+			Assert.Equal(payload, File.ReadAllBytes(Path.Combine(ReceivedFolder, "other.ot7f")));
+
 			header[8] ^= 0xFF;
 			WriteFile("update.ot7f", header.Concat(payload).ToArray());
 			Assert.Equal(enuUpdateResult.UnableToOpenFile, new clsOT7FileUploaderLib().UpdateOT7("127.0.0.1", (ushort)Device.Port, Key, package, null));
@@ -161,6 +167,42 @@ namespace OT7FileUploaderLib.Tests
 			// The next connection waits in the backlog and is never spoken to: the keepalive times out
 			Assert.Equal(new[] { "Connecting 1/1", "Connected 1/1", "UnableToConnect 1/1", "Disconnected 1/1" }, Upload(new clsOT7FileUploaderLib(), port, Key, file).Take(4));
 			peer.Stop();
+		}
+
+		/// <summary>
+		/// Starts a peer that sends its session ID and an ACK at once, whatever the key, then ends the connection as End does, and returns its port
+		/// </summary>
+		static int Peer(Action<Socket> End)
+		{
+			TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+			peer.Start();
+			peer.AcceptSocketAsync().ContinueWith(t =>
+			{
+				using (Socket s = t.Result)
+				{
+					s.Send(new byte[] { (byte)'O', (byte)'T', (byte)'7', (byte)ot7MsgType.SessionID, 1, 2, 3, 4, 5, (byte)'O', (byte)'T', (byte)'7', (byte)ot7MsgType.ACK });
+					End(s);
+				}
+				peer.Stop();
+			});
+			return ((IPEndPoint)peer.LocalEndpoint).Port;
+		}
+
+		[Fact]
+		public void ReportsAnOT7ThatResetsClosesOrRefusesABlock()
+		{
+			string file = WriteFile("data.bin", RandomBytes(2500));
+
+			// A reset before the key is sent: the uploader waits at Connected for it
+			ManualResetEvent reset = new ManualResetEvent(false);
+			Assert.Equal(new[] { "Connecting 1/3", "Connected 1/3", "Disconnected 1/3" },
+				Upload(new clsOT7FileUploaderLib(), Peer(s => { s.LingerState = new LingerOption(true, 0); s.Close(); reset.Set(); }), Key, file, r => r.StartsWith("Connected") && !reset.WaitOne(5000)));
+			// A close after the key, during the upload
+			Assert.Equal(new[] { "Connecting 1/3", "Connected 1/3", "Progress 1/3", "SocketClosed 1/3", "Disconnected 1/3" },
+				Upload(new clsOT7FileUploaderLib(), Peer(s => s.Receive(new byte[20])), Key, file));
+			// A NAK for a block
+			Assert.Equal(new[] { "Connecting 1/3", "Connected 1/3", "Progress 1/3", "CommError 1/3", "Disconnected 1/3" },
+				Upload(new clsOT7FileUploaderLib(), Peer(s => { s.Receive(new byte[20]); s.Send(new byte[] { (byte)'O', (byte)'T', (byte)'7', (byte)ot7MsgType.NAK }); s.Receive(new byte[1]); }), Key, file));
 		}
 
 		[Fact]
