@@ -288,7 +288,6 @@ namespace OT7FileUploaderLib
 				{
 					// Server is not a 0T7 so drop connection		
 					this.SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
-					this.Disconnect();
 					return;
 				}
 
@@ -321,7 +320,6 @@ namespace OT7FileUploaderLib
 				if (4 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.ACK)
 				{
 					this.SetConnsctionStatus(enuOT7UpdateStatus.InvalidKey);
-					this.Disconnect();
 					return;
 				}
 
