@@ -131,7 +131,7 @@ namespace OT7FileUploaderLib
 				}
 
 				// Unable to open file
-				ClosFile();
+				CloseFile();
 				return enuUpdateResult.UnableToOpenFile;
 			}
 
@@ -149,7 +149,7 @@ namespace OT7FileUploaderLib
 
 			// Start the connection thread
 			this.Quit = false;
-			this.SetConnsctionStatus(enuOT7UpdateStatus.Connecting);
+			this.SetConnectionStatus(enuOT7UpdateStatus.Connecting);
 			this.connectionThread = new System.Threading.Thread(tcpListen);
 			this.connectionThread.Name = "connectionThread";
 			this.connectionThread.IsBackground = true;
@@ -163,11 +163,11 @@ namespace OT7FileUploaderLib
 		{
 			// Stop the keepalive timer
 			ShutdownKeepaliveTimer();
-			ClosFile();
+			CloseFile();
 			
 			// Only report change if we were connected
 			if (this._UpdateStatus != enuOT7UpdateStatus.Disconnected)
-				SetConnsctionStatus(enuOT7UpdateStatus.Disconnected);
+				SetConnectionStatus(enuOT7UpdateStatus.Disconnected);
 
 			if (null != this.tcpClient)
 			{
@@ -178,11 +178,11 @@ namespace OT7FileUploaderLib
 		}
 
 		/// <summary>
-		/// SetConnsctionStatus sets the current (internal) connection status and fires the UpdateOT7ProgressDelegate.
+		/// SetConnectionStatus sets the current (internal) connection status and fires the UpdateOT7ProgressDelegate.
 		/// </summary>
 		/// <param name="Status">enuOT7UpdateStatus Status indicates the current connection status.</param>
 		/// <returns>nothing</returns>
-		private void SetConnsctionStatus(enuOT7UpdateStatus Status)
+		private void SetConnectionStatus(enuOT7UpdateStatus Status)
 		{
 			_UpdateStatus = Status;
 			
@@ -217,17 +217,17 @@ namespace OT7FileUploaderLib
 			}
 			catch (System.ObjectDisposedException)
 			{
-				SetConnsctionStatus(enuOT7UpdateStatus.SocketClosed);
+				SetConnectionStatus(enuOT7UpdateStatus.SocketClosed);
 				return (0);
 			}
 			catch (System.Net.Sockets.SocketException)
 			{
-				SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
+				SetConnectionStatus(enuOT7UpdateStatus.UnexpectedError);
 				return (0);
 			}
 			catch (System.Exception)
 			{
-				SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
+				SetConnectionStatus(enuOT7UpdateStatus.UnexpectedError);
 				return (0);
 			}
 		}
@@ -259,7 +259,7 @@ namespace OT7FileUploaderLib
 			}
 
 			// Report connected
-			this.SetConnsctionStatus(enuOT7UpdateStatus.Connected);
+			this.SetConnectionStatus(enuOT7UpdateStatus.Connected);
 
 			// Handshake, then the download loop
 			try
@@ -287,7 +287,7 @@ namespace OT7FileUploaderLib
 				if (9 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.SessionID)
 				{
 					// Server is not a 0T7 so drop connection		
-					this.SetConnsctionStatus(enuOT7UpdateStatus.UnexpectedError);
+					this.SetConnectionStatus(enuOT7UpdateStatus.UnexpectedError);
 					return;
 				}
 
@@ -319,7 +319,7 @@ namespace OT7FileUploaderLib
 				count = tcpReadBytes(inBuf, min);
 				if (4 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.ACK)
 				{
-					this.SetConnsctionStatus(enuOT7UpdateStatus.InvalidKey);
+					this.SetConnectionStatus(enuOT7UpdateStatus.InvalidKey);
 					return;
 				}
 
@@ -335,7 +335,7 @@ namespace OT7FileUploaderLib
 					// Nothing read and not disconnected here, so the OT7 has closed the socket
 					if (0 == count && null != tcpClient)
 					{
-						this.SetConnsctionStatus(enuOT7UpdateStatus.SocketClosed);
+						this.SetConnectionStatus(enuOT7UpdateStatus.SocketClosed);
 						this.Disconnect();
 						continue;
 					}
@@ -348,7 +348,7 @@ namespace OT7FileUploaderLib
 							case ot7MsgType.NAK:
 								if (0 != this.blockNum)
 								{
-									this.SetConnsctionStatus(enuOT7UpdateStatus.CommError);
+									this.SetConnectionStatus(enuOT7UpdateStatus.CommError);
 									this.Disconnect();
 									continue;
 								}
@@ -472,7 +472,7 @@ namespace OT7FileUploaderLib
 			tcpClient.Client.Send(outBuf, outBuffLen, System.Net.Sockets.SocketFlags.None);
 
 			// Indicate progress
-			SetConnsctionStatus(enuOT7UpdateStatus.Progress);
+			SetConnectionStatus(enuOT7UpdateStatus.Progress);
 		}
 
 		/// <summary>
@@ -557,7 +557,7 @@ namespace OT7FileUploaderLib
 			}
 		}
 
-		private void ClosFile()
+		private void CloseFile()
 		{
 			if (null != fileReader)
 			{
@@ -578,7 +578,7 @@ namespace OT7FileUploaderLib
 		/// <param name="state"></param>
 		private void KeepaliveTimeout(object state)
 		{
-			SetConnsctionStatus(enuOT7UpdateStatus.UnableToConnect);
+			SetConnectionStatus(enuOT7UpdateStatus.UnableToConnect);
 			Disconnect();
 		}
 
