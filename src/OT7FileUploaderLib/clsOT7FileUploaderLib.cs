@@ -111,7 +111,7 @@ namespace OT7FileUploaderLib
 				// Packup connection info
 				this.connAddress = _Address;
 				this.connPort = _Port;
-				if (16 == _ControllerKey.Length)
+				if (this.ControllerKey.Length == _ControllerKey.Length)
 					_ControllerKey.CopyTo(this.ControllerKey, 0);
 				else
 					return enuUpdateResult.UnableToConnect;
@@ -205,11 +205,11 @@ namespace OT7FileUploaderLib
 				System.Net.Sockets.SocketError err;
 				received = tcpClient.Client.Receive(Buff, 0, Len, System.Net.Sockets.SocketFlags.Partial, out err);
 
-				if ((int)err == 0)
+				if (err == System.Net.Sockets.SocketError.Success)
 				{
 					// Data arrived, so restart the keepalive timer
 					if (received > 0 && null != this.Keepalive)
-						this.Keepalive.Change(this.KeepaliveInterval, -1);
+						this.Keepalive.Change(this.KeepaliveInterval, System.Threading.Timeout.Infinite);
 					return (received);
 				}
 				else
@@ -218,11 +218,6 @@ namespace OT7FileUploaderLib
 			catch (System.ObjectDisposedException)
 			{
 				SetConnectionStatus(enuOT7UpdateStatus.SocketClosed);
-				return (0);
-			}
-			catch (System.Net.Sockets.SocketException)
-			{
-				SetConnectionStatus(enuOT7UpdateStatus.UnexpectedError);
 				return (0);
 			}
 			catch (System.Exception)
@@ -250,7 +245,7 @@ namespace OT7FileUploaderLib
 					 tcpClient.Connect(endPoint);
 				}
 				else
-					tcpClient = new TcpClient(connAddress, (int)connPort);
+					tcpClient = new TcpClient(connAddress, connPort);
 			}
 			catch (System.Exception)
 			{
@@ -279,12 +274,12 @@ namespace OT7FileUploaderLib
 
 				// Start the keepalive timer
 				if (null != this.Keepalive)
-					this.Keepalive.Change(this.KeepaliveInterval, -1);
+					this.Keepalive.Change(this.KeepaliveInterval, System.Threading.Timeout.Infinite);
 
 				// Valid response should be 9 bytes
 				// Server first sends sessionID
 				count = tcpReadBytes(inBuf, min);
-				if (9 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.SessionID)
+				if (min != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.SessionID)
 				{
 					// Server is not a 0T7 so drop connection		
 					this.SetConnectionStatus(enuOT7UpdateStatus.UnexpectedError);
@@ -302,22 +297,21 @@ namespace OT7FileUploaderLib
 				AES = new PrinoRel.clsAES(this.ControllerKey);
 
 				// Write the encrypted message to the buffer
-				int outBufLen = 20;
-				outBuf[0] = System.Convert.ToByte('O');
-				outBuf[1] = System.Convert.ToByte('T');
-				outBuf[2] = System.Convert.ToByte('7');
+				outBuf[0] = (byte)'O';
+				outBuf[1] = (byte)'T';
+				outBuf[2] = (byte)'7';
 				outBuf[3] = (byte)ot7MsgType.EncryptedKey;
 				this.AES.Encrypt(inBufKeyStart).CopyTo(outBuf, 4);
 
 				// Send the encrypted key to the OT7
-				tcpClient.Client.Send(outBuf, outBufLen, System.Net.Sockets.SocketFlags.None);
+				tcpClient.Client.Send(outBuf, outBuf.Length, System.Net.Sockets.SocketFlags.None);
 
 				// Fixed 4 byte server packets
 				min = 4;
 
 				// Valid response should be 4 bytes
 				count = tcpReadBytes(inBuf, min);
-				if (4 != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.ACK)
+				if (min != count || inBuf[0] != 'O' || inBuf[1] != 'T' || inBuf[2] != '7' || inBuf[3] != (byte)ot7MsgType.ACK)
 				{
 					this.SetConnectionStatus(enuOT7UpdateStatus.InvalidKey);
 					return;
@@ -341,7 +335,7 @@ namespace OT7FileUploaderLib
 					}
 
 					// Packet check
-					if (count == min && inBuf[0] == (byte)'O' && inBuf[1] == (byte)'T' && inBuf[2] == (byte)'7')
+					if (count == min && inBuf[0] == 'O' && inBuf[1] == 'T' && inBuf[2] == '7')
 					{
 						switch ((ot7MsgType)inBuf[3])
 						{
@@ -456,7 +450,7 @@ namespace OT7FileUploaderLib
 			outBuf[15] = ((byte)(this.blockCount & 0x000000FF));
 
             // Save the MD5
-			for (int i = 0; i < 16; i++)
+			for (int i = 0; i < pkgMD5.Length; i++)
 				outBuf[16 + i] = pkgMD5[i];
 
 			// Save the file name
@@ -523,7 +517,7 @@ namespace OT7FileUploaderLib
 
 						// Make sure that MD5 matches the one in the header
 						bool bMD5Match = true;
-						for (int i = 0; i < 16; i++)
+						for (int i = 0; i < pkgMD5.Length; i++)
 							if (pkgMD5[i] != ComputedMD5[i])
 								bMD5Match = false;
 
@@ -633,7 +627,7 @@ namespace OT7FileUploaderLib
 			uint ip = (uint)byteIP[3] << 24;
 			ip += (uint)byteIP[2] << 16;
 			ip += (uint)byteIP[1] << 8;
-			ip += (uint)byteIP[0];
+			ip += byteIP[0];
 			return ip;
 		}
 
